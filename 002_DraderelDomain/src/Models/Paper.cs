@@ -17,11 +17,20 @@ public partial class Paper : ObservableObject
     [ObservableProperty]
     private string _abstract = string.Empty;
 
-    /// <summary>
-    /// Stored as a string, so it is shown as received rather than parsed as a number.
-    /// </summary>
     [ObservableProperty]
-    private string _year = string.Empty;
+    private int? _year;
+
+    [ObservableProperty]
+    private string[] _authors = Array.Empty<string>();
+
+    [ObservableProperty]
+    private string? _venue;
+
+    [ObservableProperty]
+    private string? _url;
+
+    [ObservableProperty]
+    private string? _doi;
 
     [ObservableProperty]
     private string? _pdfUrl;

@@ -23,6 +23,21 @@ public partial class ResearchWorkspace : ObservableObject
     [ObservableProperty]
     private DateTime _lastModifiedAt = DateTime.UtcNow;
 
+    [ObservableProperty]
+    private string _searchQuery = string.Empty;
+
+    [ObservableProperty]
+    private string? _synthesisReport;
+
+    [ObservableProperty]
+    private string? _synthesisSelectedPaperIds;
+
+    [ObservableProperty]
+    private string? _claimHistoryJson;
+
+    [ObservableProperty]
+    private string? _lastVerificationResultsJson;
+
     /// <summary>
     /// A plain property that raises no change notification.
     /// </summary>

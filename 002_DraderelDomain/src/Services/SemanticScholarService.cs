@@ -9,7 +9,7 @@ public class SemanticScholarService : ISearchService
 {
     private readonly HttpClient _httpClient;
     private readonly ILoggerService _logger;
-    private const string BaseUrl = "https://api.semanticscholar.org/graph/v1";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("DRADEREL_S2_URL") ?? "https://api.semanticscholar.org/graph/v1";
 
     public SemanticScholarService(HttpClient httpClient, ILoggerService logger)
     {
@@ -125,7 +125,7 @@ public class SemanticScholarService : ISearchService
             Url = dto.OpenAccessPdf?.Url ?? dto.Url,
             PdfUrl = dto.OpenAccessPdf?.Url,
             Doi = dto.ExternalIds?.Doi,
-            CitationCount = dto.CitationCount
+            CitationsCount = dto.CitationCount
         };
     }
 

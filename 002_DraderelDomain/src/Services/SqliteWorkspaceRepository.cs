@@ -158,7 +158,7 @@ namespace Draderel.Domain.Services
                         Name = reader.GetString(1),
                         Description = reader.IsDBNull(2) ? "" : reader.GetString(2),
                         CreatedAt = DateTime.Parse(reader.GetString(3)),
-                        LastAccessedAt = DateTime.Parse(reader.GetString(4)),
+                        LastModifiedAt = DateTime.Parse(reader.GetString(4)),
                         SearchQuery = reader.IsDBNull(5) ? "" : reader.GetString(5),
                         SynthesisReport = reader.IsDBNull(6) ? null : reader.GetString(6),
                         SynthesisSelectedPaperIds = reader.IsDBNull(7) ? null : reader.GetString(7),
@@ -190,7 +190,7 @@ namespace Draderel.Domain.Services
                 command.Parameters.AddWithValue("$name", workspace.Name);
                 command.Parameters.AddWithValue("$desc", workspace.Description ?? "");
                 command.Parameters.AddWithValue("$created", workspace.CreatedAt.ToString("o"));
-                command.Parameters.AddWithValue("$accessed", workspace.LastAccessedAt.ToString("o"));
+                command.Parameters.AddWithValue("$accessed", workspace.LastModifiedAt.ToString("o"));
                 command.Parameters.AddWithValue("$query", workspace.SearchQuery ?? "");
                 // A null text field is stored as "", not NULL, so after a round trip it reads back
                 // as "" rather than null.

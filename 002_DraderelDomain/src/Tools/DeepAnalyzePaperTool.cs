@@ -44,7 +44,7 @@ public class DeepAnalyzePaperTool : IAgentTool
         if (string.IsNullOrWhiteSpace(text))
             return "No text provided to analyze.";
 
-        var (summary, methodology, findings) = await _aiService.AnalyzePaperAsync(text);
+        var (summary, findings, methodology) = await _aiService.AnalyzePaperAsync(text);
 
         // The section headings let the agent tell apart summary, methodology and findings in the
         // plain string.

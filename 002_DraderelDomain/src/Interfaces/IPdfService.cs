@@ -1,0 +1,7 @@
+namespace Draderel.Domain.Interfaces;
+
+public interface IPdfService
+{
+    Task<string> ExtractTextAsync(string filePath);
+    Task<int> GetPageCountAsync(string filePath);
+}

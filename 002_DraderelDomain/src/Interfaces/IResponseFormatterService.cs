@@ -1,0 +1,6 @@
+namespace Draderel.Domain.Interfaces;
+
+public interface IResponseFormatterService
+{
+    string Format(string text);
+}

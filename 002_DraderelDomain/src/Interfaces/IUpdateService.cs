@@ -1,0 +1,7 @@
+namespace Draderel.Domain.Interfaces;
+
+public interface IUpdateService
+{
+    Task<bool> CheckForUpdatesAsync();
+    Task UpdateAppAsync();
+}
