@@ -123,7 +123,6 @@ public class App : Application
         services.AddTransient<StorageViewModel>();
 
         // Typed HttpClients
-        services.AddHttpClient<IAiService, OllamaAiService>();
         services.AddHttpClient<ISearchService, SemanticScholarService>();
     }
 }

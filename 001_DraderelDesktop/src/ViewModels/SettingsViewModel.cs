@@ -122,6 +122,7 @@ public partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private async Task SaveAsync()
     {
+        SelectedConfig = AiConfigurations.FirstOrDefault(c => c.IsActive) ?? SelectedConfig;
         // Cloud mode with no selected configuration writes no provider or model, but language and
         // theme are still saved.
         if (IsLocalMode)
