@@ -99,6 +99,7 @@ public partial class AnalysisViewModel : ObservableObject
             // We explicitly tell it which tool is most efficient
             var analysisPrompt = $"Perform a structured deep analysis of this paper. " +
                                  $"Title: {SelectedPaper.Title}. " +
+                                 $"Abstract: {SelectedPaper.Abstract} " +
                                  $"Use the 'analyze_paper_deep' tool on the abstract if provided, " +
                                  $"OR use 'read_document' if you need the full text for a better analysis.";
 
