@@ -25,12 +25,12 @@ public class SemanticScholarService : ISearchService
 
         try
         {
-            // DOI-shaped queries bypass keyword search and ignore limit and offset, returning zero
-            // or one paper.
+            // DOI-shaped queries bypass keyword search and ignore limit, returning zero or one
+            // paper on the first page and none on later ones.
             if (IsDoi(query))
             {
                 var doiResult = await GetPaperByDoiAsync(query);
-                return doiResult != null ? new List<Paper> { doiResult } : new List<Paper>();
+                return doiResult != null && offset == 0 ? new List<Paper> { doiResult } : new List<Paper>();
             }
 
             // Request fields include year, externalIds (for DOI), and pagination offset
