@@ -13,6 +13,7 @@ public static class ToolChooser
 
     private static readonly Regex WorkspaceId = new(@"Workspace ID:\s*([^\s,;]+)", RegexOptions.IgnoreCase);
     private static readonly Regex StringArray = new(@"\[\s*""(?:[^""\\]|\\.)*""(?:\s*,\s*""(?:[^""\\]|\\.)*"")*\s*\]");
+    private static readonly Regex QuotedToolName = new(@"'\w+_\w+'");
     private static readonly Regex PaperId = new(@"(?:(?<!workspace\s*)\bID:|\bpaper(?:\s*ID\s*:?|\s))\s*([\w-]*\d[\w-]*)", RegexOptions.IgnoreCase);
 
     /// <summary>
@@ -79,6 +80,12 @@ public static class ToolChooser
         }
 
         rest = Regex.Replace(rest, @"\s+", " ").Trim(' ', '.', ',', ':', ';');
+        // A message that labels an abstract and asks for work on it hands on just that text, as a
+        // model would; sentences that name a tool are instructions, not content.
+        var abstractPart = Regex.Match(message, @"\bAbstract:\s*(.+)", RegexOptions.Singleline);
+        if (abstractPart.Success && tool.Properties.Contains("text"))
+            rest = string.Join(' ', Regex.Split(abstractPart.Groups[1].Value, @"(?<=[.!?])\s+")
+                .Where(sentence => !QuotedToolName.IsMatch(sentence))).Trim();
         foreach (var property in tool.Properties.Where(p => p is "query" or "text"))
         {
             var value = rest;
