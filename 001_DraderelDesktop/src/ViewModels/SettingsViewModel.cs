@@ -71,9 +71,9 @@ public partial class SettingsViewModel : ObservableObject
         IsLocalMode = string.IsNullOrEmpty(activeConfigId);
 
         var activeModel = await _repository.GetActiveModelAsync();
-        // The model is only set when one is stored, so RefreshModelsAsync can fall back to the
-        // first installed model.
-        if (!string.IsNullOrEmpty(activeModel)) SelectedModel = activeModel;
+        // The model is only set when a local one is stored (in cloud mode it is the provider's), so
+        // RefreshModelsAsync can fall back to the first installed model.
+        if (IsLocalMode && !string.IsNullOrEmpty(activeModel)) SelectedModel = activeModel;
 
         var lang = await _repository.GetPreferredLanguageAsync();
         SelectedLanguage = lang;

@@ -81,7 +81,8 @@ public class AiServiceProvider : IAiService
     public Task<bool> IsOllamaInstalledAsync() => _activeService.IsOllamaInstalledAsync();
     public Task<bool> IsModelInstalledAsync(string modelName) => _activeService.IsModelInstalledAsync(modelName);
     public Task InstallModelAsync(string modelName) => _activeService.InstallModelAsync(modelName);
-    public Task<List<string>> GetInstalledModelsAsync() => _activeService.GetInstalledModelsAsync();
+    // The settings' local model list comes from the local server in either mode.
+    public Task<List<string>> GetInstalledModelsAsync() => _localService.GetInstalledModelsAsync();
     public Task<string> SummarizeAsync(string text) => _activeService.SummarizeAsync(text);
     public Task<(string Summary, string Findings, string Methodology)> AnalyzePaperAsync(string text) => _activeService.AnalyzePaperAsync(text);
     public Task<ChatMessage> ChatWithToolsAsync(IEnumerable<ChatMessage> messages, IEnumerable<ToolDefinition>? tools = null) => _activeService.ChatWithToolsAsync(messages, tools);
