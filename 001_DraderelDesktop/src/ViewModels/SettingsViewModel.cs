@@ -109,8 +109,11 @@ public partial class SettingsViewModel : ObservableObject
     {
         StatusMessage = "Fetching models...";
         var models = await _aiService.GetInstalledModelsAsync();
+        // Clearing the list clears a bound combo box's selection, so the chosen model is put back.
+        var selected = SelectedModel;
         InstalledModels.Clear();
         foreach (var model in models) InstalledModels.Add(model);
+        SelectedModel = selected;
         
         // The first installed model is picked only when nothing is selected yet.
         if (string.IsNullOrEmpty(SelectedModel) && InstalledModels.Any())
