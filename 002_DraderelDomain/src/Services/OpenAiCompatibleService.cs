@@ -129,7 +129,8 @@ public class OpenAiCompatibleService : IAiService
         var requestBody = new
         {
             model = CurrentModel,
-            messages = new[] { new { role = "user", content = prompt } },
+            // The same language line the local service adds to every prompt.
+            messages = new[] { new { role = "user", content = prompt + $"\n\nGive your response in {PreferredLanguage}." } },
             stream = false
         };
 
