@@ -71,9 +71,9 @@ public partial class SettingsViewModel : ObservableObject
         IsLocalMode = string.IsNullOrEmpty(activeConfigId);
 
         var activeModel = await _repository.GetActiveModelAsync();
-        // The model is only set when one is stored, so RefreshModelsAsync can fall back to the
-        // first installed model.
-        if (!string.IsNullOrEmpty(activeModel)) SelectedModel = activeModel;
+        // The model is only set when a local one is stored (in cloud mode it is the provider's), so
+        // RefreshModelsAsync can fall back to the first installed model.
+        if (IsLocalMode && !string.IsNullOrEmpty(activeModel)) SelectedModel = activeModel;
 
         var lang = await _repository.GetPreferredLanguageAsync();
         SelectedLanguage = lang;
@@ -109,8 +109,11 @@ public partial class SettingsViewModel : ObservableObject
     {
         StatusMessage = "Fetching models...";
         var models = await _aiService.GetInstalledModelsAsync();
+        // Clearing the list clears a bound combo box's selection, so the chosen model is put back.
+        var selected = SelectedModel;
         InstalledModels.Clear();
         foreach (var model in models) InstalledModels.Add(model);
+        SelectedModel = selected;
         
         // The first installed model is picked only when nothing is selected yet.
         if (string.IsNullOrEmpty(SelectedModel) && InstalledModels.Any())
