@@ -14,6 +14,7 @@ using Draderel.Domain.Models;
 using Microsoft.Extensions.DependencyInjection;
 
 [assembly: AvaloniaTestApplication(typeof(Draderel.Tests.DesktopHeadlessTests))]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace Draderel.Tests;
 

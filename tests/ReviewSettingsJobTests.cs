@@ -240,7 +240,7 @@ public class ReviewSettingsJobTests
         Assert.False(await provider.IsAvailableAsync());
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void Converters_cover_each_branch()
     {
         var c = CultureInfo.InvariantCulture;

@@ -226,7 +226,7 @@ public class StorageJobTests
     {
         // The headless platform has no file picker; Avalonia's managed one, which the app shows
         // on a desktop without a GTK or portal picker, takes its place and is answered like any
-        // dialog. Each test has its own Avalonia scope, so this is done for each.
+        // dialog.
         var builder = AppBuilder.Configure<Application>().UseManagedSystemDialogs();
         builder.AfterSetupCallback(builder);
         var services = TestData.StartApp(dataFolder);
