@@ -126,24 +126,17 @@ public partial class ResearchReviewViewModel : ObservableObject
         IsBusy = true;
         try
         {
-            if (IsParaphraseMode)
-            {
-                ParaphraseResult = string.Empty;
-                await foreach (var chunk in _aiService.ParaphraseAsync(text)) ParaphraseResult += chunk;
-                ParaphraseResult = _formatter.Format(ParaphraseResult);
-            }
-            else if (IsGrammarMode)
-            {
-                GrammarResult = string.Empty;
-                await foreach (var chunk in _aiService.GrammarCheckAsync(text)) GrammarResult += chunk;
-                GrammarResult = _formatter.Format(GrammarResult);
-            }
-            else
-            {
-                PeerReviewResult = string.Empty;
-                await foreach (var chunk in _aiService.PeerReviewAsync(text)) PeerReviewResult += chunk;
-                PeerReviewResult = _formatter.Format(PeerReviewResult);
-            }
+            var stream = IsParaphraseMode ? _aiService.ParaphraseAsync(text)
+                : IsGrammarMode ? _aiService.GrammarCheckAsync(text)
+                : _aiService.PeerReviewAsync(text);
+            Action<string> show = IsParaphraseMode ? r => ParaphraseResult = r
+                : IsGrammarMode ? r => GrammarResult = r
+                : r => PeerReviewResult = r;
+
+            var result = string.Empty;
+            show(result);
+            await foreach (var chunk in stream) show(result += chunk);
+            show(_formatter.Format(result));
         }
         catch (Exception ex)
         {

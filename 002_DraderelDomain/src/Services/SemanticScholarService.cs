@@ -29,8 +29,8 @@ public class SemanticScholarService : ISearchService
             // paper on the first page and none on later ones.
             if (IsDoi(query))
             {
-                var doiResult = await GetPaperByDoiAsync(query);
-                return doiResult != null && offset == 0 ? new List<Paper> { doiResult } : new List<Paper>();
+                var doiResult = offset == 0 ? await GetPaperByDoiAsync(query) : null;
+                return doiResult != null ? new List<Paper> { doiResult } : new List<Paper>();
             }
 
             // Request fields include year, externalIds (for DOI), and pagination offset
