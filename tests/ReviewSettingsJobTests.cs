@@ -185,6 +185,22 @@ public class ReviewSettingsJobTests
         Assert.Contains("alpine soil nitrogen", vm.ResearchReview.PeerReviewResult);
         Assert.Equal(cloudRequests, cloud.Requests.Count(r => r.StartsWith("/v1/chat")));
         Assert.Equal("Spare", (await services.GetRequiredService<IWorkspaceRepository>().GetAiConfigurationsAsync()).Single().Name);
+
+        // A provider added and removed again is not made active by a save in cloud mode.
+        settings = await OpenSettings(vm);
+        add = settings.AddApiConfigCommand.ExecuteAsync(null);
+        await TestData.AnswerDialog<AddAiProviderWindow>(w =>
+        {
+            var provider = (AddAiProviderViewModel)w.DataContext!;
+            (provider.Name, provider.ApiKey, provider.BaseUrl) = ("Mistake", "sk-mistake", cloud.BaseUrl);
+            ClickButton(w, "Add Provider");
+        });
+        await add;
+        await settings.DeleteConfigCommand.ExecuteAsync(settings.AiConfigurations.Single(c => c.Name == "Mistake"));
+        await SaveAndClose(vm);
+        Assert.Empty((await services.GetRequiredService<IWorkspaceRepository>().GetActiveAiConfigurationIdAsync())!);
+        await vm.ResearchReview.AnalyzeCommand.ExecuteAsync(null);
+        Assert.Equal(cloudRequests, cloud.Requests.Count(r => r.StartsWith("/v1/chat")));
     }
 
     [AvaloniaFact]

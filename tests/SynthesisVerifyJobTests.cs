@@ -141,6 +141,49 @@ public class SynthesisVerifyJobTests
     }
 
     [AvaloniaFact]
+    public async Task A_run_still_going_when_another_workspace_is_selected_leaves_that_workspace_as_it_was()
+    {
+        var services = TestData.StartApp();
+        var repository = services.GetRequiredService<IWorkspaceRepository>();
+        var (search, logger, notifications) = (services.GetRequiredService<ISearchService>(), services.GetRequiredService<ILoggerService>(), services.GetRequiredService<INotificationService>());
+        var (sanitizer, formatter) = (services.GetRequiredService<IInputSanitizer>(), services.GetRequiredService<IResponseFormatterService>());
+        // The agent and the AI answer once the gate opens.
+        var gate = new TaskCompletionSource();
+        async IAsyncEnumerable<ChatMessage> Report()
+        {
+            await gate.Task;
+            yield return new ChatMessage { Role = "assistant", Content = "Report on the first" };
+        }
+        var agent = Answering.For<IScholarAgent>((_, _) => Report());
+        var ai = Answering.For<IAiService>((_, _) => gate.Task.ContinueWith(_ => "VERDICT: SUPPORT"));
+        var synthesis = new SynthesisViewModel(search, ai, repository, logger, notifications, agent, sanitizer, formatter);
+        var verify = new VerifyViewModel(ai, repository, services.GetRequiredService<IPdfService>(), search, logger, notifications, agent, sanitizer, formatter);
+        var first = new ResearchWorkspace { Name = "First" };
+        var second = new ResearchWorkspace { Name = "Second", SynthesisReport = "Report on the second" };
+        await repository.AddWorkspaceAsync(first);
+        await repository.AddWorkspaceAsync(second);
+        await synthesis.SetWorkspace(first);
+        await verify.SetWorkspace(first);
+        foreach (var name in new[] { "one", "two", "three" })
+            await synthesis.AddToSynthesisCommand.ExecuteAsync(new Paper { Id = name, Title = "Paper " + name, Abstract = "abstract-" + name });
+
+        var synthesisRun = synthesis.GenerateSynthesisCommand.ExecuteAsync(null);
+        verify.ClaimInput = "Aptamers bind lead";
+        var verifyRun = verify.VerifyClaimCommand.ExecuteAsync(null);
+        await synthesis.SetWorkspace(second);
+        await verify.SetWorkspace(second);
+        gate.SetResult();
+        await Task.WhenAll(synthesisRun, verifyRun);
+
+        Assert.Equal("Report on the second", synthesis.SynthesisResult);
+        Assert.Empty(verify.SupportingPapers);
+        Assert.Empty(verify.ChatHistory);
+        var stored = (await repository.GetAllWorkspacesAsync()).ToDictionary(w => w.Name);
+        Assert.Equal(("Report on the second", "", ""), (stored["Second"].SynthesisReport, stored["Second"].ClaimHistoryJson, stored["Second"].LastVerificationResultsJson));
+        Assert.Equal("Report on the first", stored["First"].SynthesisReport);
+    }
+
+    [AvaloniaFact]
     public async Task Sources_match_by_id_and_a_restore_keeps_saved_order_dropping_unknown_ids()
     {
         var vm = TestData.StartApp().GetRequiredService<MainViewModel>();

@@ -82,15 +82,19 @@ public class WorkspaceJobTests
     [AvaloniaFact]
     public async Task Keyword_search_shows_a_page_show_more_appends_the_next_and_a_blank_query_keeps_the_list()
     {
-        var vm = await StartAsync(TestData.StartApp());
+        var services = TestData.StartApp();
+        var vm = await StartAsync(services);
         var main = TestData.ShowMainWindow(vm);
         var ws = await SearchAsync(vm, "aptasensor");
         var firstPage = ws.Papers.ToList();
         Assert.Equal(10, firstPage.Count);
 
+        // The box edited after the search: the next page is still the searched query's.
+        ws.SearchQuery = "microplastics soil";
         await ws.LoadMoreResultsCommand.ExecuteAsync(null);
         Assert.Equal(firstPage, ws.Papers.Take(10));
-        Assert.Equal(14, ws.Papers.Select(p => p.Id).Distinct().Count());
+        var secondPage = await services.GetRequiredService<ISearchService>().SearchAsync("aptasensor", 10, 10);
+        Assert.Equal(secondPage.Select(p => p.Id), ws.Papers.Skip(10).Select(p => p.Id));
         await ws.LoadMoreResultsCommand.ExecuteAsync(null);
         Assert.False(ws.CanLoadMore);
 
@@ -171,6 +175,9 @@ public class WorkspaceJobTests
     {
         var ws = await SearchAsync(await StartAsync(TestData.StartApp()), "aptasensor");
 
+        // A link that is a local path, not a web address, is not handed on.
+        ws.Analysis.SelectedPaper = new Paper { Title = "Local", Url = "/usr/bin/env" };
+        ws.Analysis.OpenUrlCommand.Execute(null);
         foreach (var paper in ws.Papers.Take(2))
         {
             ws.SelectedPaper = paper;
@@ -181,6 +188,7 @@ public class WorkspaceJobTests
         Assert.Null(ws.Papers[1].PdfUrl);
         string[] expected = ["https://papers.example.org/pdf/9dfc7b57a281b801cd176776d27cc39a1a8a1b37.pdf", ws.Papers[1].Url!];
         await TestData.Until(() => File.Exists(TestData.OpenerLog) && expected.All(File.ReadAllLines(TestData.OpenerLog).Contains));
+        Assert.DoesNotContain("/usr/bin/env", File.ReadAllLines(TestData.OpenerLog));
     }
 
     [AvaloniaFact]

@@ -230,9 +230,10 @@ public partial class AnalysisViewModel : ObservableObject
     {
         if (SelectedPaper == null) return;
         
-        // The PDF link takes precedence over the landing page.
+        // The PDF link takes precedence over the landing page. Only a web link is opened, so a
+        // local path or another scheme in the paper's data starts nothing.
         var url = SelectedPaper.PdfUrl ?? SelectedPaper.Url;
-        if (!string.IsNullOrEmpty(url))
+        if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
         {
             try
             {
@@ -249,7 +250,7 @@ public partial class AnalysisViewModel : ObservableObject
                         CreateNoWindow = true
                     };
                     startInfo.ArgumentList.Add(url);
-                    Process.Start(startInfo);
+                    Process.Start(startInfo)?.Dispose();
                 }
                 else
                 {
@@ -257,7 +258,7 @@ public partial class AnalysisViewModel : ObservableObject
                     {
                         FileName = url,
                         UseShellExecute = true
-                    });
+                    })?.Dispose();
                 }
             }
             catch (Exception ex)

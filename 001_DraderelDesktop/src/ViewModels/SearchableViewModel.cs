@@ -36,6 +36,9 @@ public abstract partial class SearchableViewModel : ObservableObject
     [ObservableProperty]
     private bool canLoadMore = false;
 
+    // The query whose results are listed; later pages continue it even if the box is edited.
+    private string _searchedQuery = string.Empty;
+
     protected SearchableViewModel(ISearchService searchService, IWorkspaceRepository repository, IInputSanitizer sanitizer)
     {
         SearchService = searchService;
@@ -59,10 +62,12 @@ public abstract partial class SearchableViewModel : ObservableObject
         
         try
         {
-            var results = await SearchService.SearchAsync(SearchQuery, limit: 10, offset: 0);
+            var query = SearchQuery;
+            var results = await SearchService.SearchAsync(query, limit: 10, offset: 0);
             // The list is cleared only after results arrive. If SearchAsync throws, the old list
             // stays and the finally block still clears both busy flags.
             Papers.Clear();
+            _searchedQuery = query;
             int count = 0;
             foreach (var paper in results)
             {
@@ -90,13 +95,13 @@ public abstract partial class SearchableViewModel : ObservableObject
 
         IsBusy = true;
         IsSearching = true;
-        // The offset moves before the request. Successive calls fetch offsets 10, 20, 30 and so
-        // on.
-        SearchOffset += 10;
 
         try
         {
-            var results = await SearchService.SearchAsync(SearchQuery, limit: 10, offset: SearchOffset);
+            // The offset moves once the page has come back, so a failed request is asked again on
+            // retry. Successive calls fetch offsets 10, 20, 30 and so on.
+            var results = await SearchService.SearchAsync(_searchedQuery, limit: 10, offset: SearchOffset + 10);
+            SearchOffset += 10;
             int count = 0;
             foreach (var paper in results)
             {

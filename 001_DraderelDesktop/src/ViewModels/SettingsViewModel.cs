@@ -182,6 +182,8 @@ public partial class SettingsViewModel : ObservableObject
     private async Task DeleteConfigAsync(AiConfiguration config)
     {
         if (config == null) return;
+        // A deleted provider stays chosen no longer, so a save cannot make it active again.
+        if (SelectedConfig?.Id == config.Id) SelectedConfig = null;
         await _repository.DeleteAiConfigurationAsync(config.Id);
         await LoadAiConfigsAsync();
     }

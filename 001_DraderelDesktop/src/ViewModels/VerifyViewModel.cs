@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -112,6 +113,8 @@ public partial class VerifyViewModel : ObservableObject
                         // We need to map IDs back to Paper objects.
                         // The workspace itself has the papers.
                         var papers = await _repository.GetPapersForWorkspaceAsync(workspace.Id);
+                        // Another workspace selected meanwhile has its own results loading.
+                        if (_currentWorkspace != workspace) return;
                         foreach (var id in results.SupportingPaperIds)
                         {
                             var p = papers.FirstOrDefault(x => x.Id == id);
@@ -150,6 +153,9 @@ public partial class VerifyViewModel : ObservableObject
         if (string.IsNullOrWhiteSpace(ClaimInput) || _currentWorkspace == null) return;
 
         IsVerifying = true;
+        // The run belongs to the workspace it started in. Once another is selected, the run stops
+        // at its next step and neither shows nor saves anything in the new one.
+        var workspace = _currentWorkspace;
         SupportingPapers.Clear();
         RefutingPapers.Clear();
         VerificationResult = "Scanning workspace library for evidence...";
@@ -161,7 +167,8 @@ public partial class VerifyViewModel : ObservableObject
         try
         {
             // 1. Get all papers in workspace
-            var workspacePapers = (await _repository.GetPapersForWorkspaceAsync(_currentWorkspace.Id)).ToList();
+            var workspacePapers = (await _repository.GetPapersForWorkspaceAsync(workspace.Id)).ToList();
+            if (workspace != _currentWorkspace) return;
 
             // 2. STRICT SEED: If library is thin, do a balanced adversarial search
             if (workspacePapers.Count < 3)
@@ -178,10 +185,12 @@ public partial class VerifyViewModel : ObservableObject
                     mainQuery = $"\"aptasensor\" {ClaimInput}";
                 }
 
-                // Every "not" is removed, ignoring case, e.g. "X does not improve Y" becomes "X
-                // does  improve Y". A claim without "not" becomes "lack of <claim>".
-                var opposingQuery = ClaimInput.Contains("not", StringComparison.OrdinalIgnoreCase)
-                    ? ClaimInput.Replace("not", "", StringComparison.OrdinalIgnoreCase)
+                // Every word "not" is removed, ignoring case, and "cannot" becomes "can", e.g. "X
+                // does not improve Y" becomes "X does  improve Y"; words that merely hold the
+                // letters, such as "another", stay whole. A claim without it becomes "lack of <claim>".
+                var negation = new Regex(@"\b(can)?not\b", RegexOptions.IgnoreCase);
+                var opposingQuery = negation.IsMatch(ClaimInput)
+                    ? negation.Replace(ClaimInput, "$1")
                     : $"lack of {ClaimInput}";
 
                 // Both searches run at once, each capped at 10, so there are at most 20 candidates
@@ -190,6 +199,7 @@ public partial class VerifyViewModel : ObservableObject
                 var taskA = _searchService.SearchAsync(mainQuery, 10);
                 var taskB = _searchService.SearchAsync(opposingQuery, 10);
                 await Task.WhenAll(taskA, taskB);
+                if (workspace != _currentWorkspace) return;
 
                 // DistinctBy keeps the first occurrence, so a paper found by both searches keeps
                 // its main-query copy.
@@ -218,12 +228,13 @@ public partial class VerifyViewModel : ObservableObject
                         // after each save.
                         if (!workspacePapers.Any(xw => xw.Id == sPaper.Id))
                         {
-                            await _repository.SavePaperToWorkspaceAsync(_currentWorkspace.Id, sPaper);
+                            await _repository.SavePaperToWorkspaceAsync(workspace.Id, sPaper);
                         }
                     }
                     // Reloads so the audit covers exactly what the repository now holds for the
                     // workspace.
-                    workspacePapers = (await _repository.GetPapersForWorkspaceAsync(_currentWorkspace.Id)).ToList();
+                    workspacePapers = (await _repository.GetPapersForWorkspaceAsync(workspace.Id)).ToList();
+                    if (workspace != _currentWorkspace) return;
                 }
             }
 
@@ -248,6 +259,7 @@ public partial class VerifyViewModel : ObservableObject
                 var prompt = OllamaAIPrompts.VerifyPaperAgainstClaim(ClaimInput, content);
 
                 var response = await _aiService.GenerateAsync(prompt);
+                if (workspace != _currentWorkspace) return;
                 // Upper-casing makes the verdict match case-insensitive. SUPPORT is tested first,
                 // so a response containing both verdicts counts as support. Anything else is
                 // neutral.
@@ -279,26 +291,27 @@ public partial class VerifyViewModel : ObservableObject
             var allAudits = string.Join("\n", auditResults);
             var synthPrompt = OllamaAIPrompts.SynthesizeAuditResults(ClaimInput, allAudits);
             var finalResponse = await _aiService.GenerateAsync(synthPrompt);
+            if (workspace != _currentWorkspace) return;
 
             VerificationResult = _formatter.Format(finalResponse);
             assistantMsg.Content = VerificationResult;
 
             // SAVE TO WORKSPACE
-            _currentWorkspace.ClaimHistoryJson = JsonSerializer.Serialize(ChatHistory.ToList());
-            _currentWorkspace.LastVerificationResultsJson = JsonSerializer.Serialize(new VerificationResults
+            workspace.ClaimHistoryJson = JsonSerializer.Serialize(ChatHistory.ToList());
+            workspace.LastVerificationResultsJson = JsonSerializer.Serialize(new VerificationResults
             {
                 SupportingPaperIds = SupportingPapers.Select(x => x.Id).ToList(),
                 RefutingPaperIds = RefutingPapers.Select(x => x.Id).ToList(),
                 BriefAnalysis = VerificationResult
             });
-            await _repository.UpdateWorkspaceAsync(_currentWorkspace);
+            await _repository.UpdateWorkspaceAsync(workspace);
 
             _notificationService.Show("Verification Complete", "High-precision audit finished.", NotificationType.Success);
         }
         catch (Exception ex)
         {
             // Supporting and refuting lists keep whatever was collected before the failure.
-            VerificationResult = "An error occurred during verification.";
+            if (workspace == _currentWorkspace) VerificationResult = "An error occurred during verification.";
             _logger.LogError("Claim verification workflow failed.", ex);
             _notificationService.Show("Verification Failed", "An error occurred while verifying the claim.", NotificationType.Error);
         }
