@@ -157,18 +157,25 @@ public class DomainTests
     }
 
     [Fact]
-    public void Encryption_round_trips_with_a_fresh_iv_and_still_reads_values_stored_without_one()
+    public void Encryption_round_trips_with_a_fresh_iv_under_the_install_key_and_still_reads_values_stored_under_the_built_in_key()
     {
         var encryption = new AesEncryptionService();
         var first = encryption.Encrypt("sk-secret");
 
-        Assert.StartsWith("iv:", first);
+        Assert.StartsWith("key:iv:", first);
         Assert.NotEqual(first, encryption.Encrypt("sk-secret"));
         Assert.Equal("sk-secret", encryption.Decrypt(first));
         using var aes = System.Security.Cryptography.Aes.Create();
         aes.Key = System.Text.Encoding.UTF8.GetBytes("REPLACE_WITH_32_BYTE_SECRET_KEY!");
-        var legacy = aes.EncryptCbc(System.Text.Encoding.UTF8.GetBytes("old-key"), System.Text.Encoding.UTF8.GetBytes("1234567890123456"));
+        var iv = System.Text.Encoding.UTF8.GetBytes("1234567890123456");
+        var legacy = aes.EncryptCbc(System.Text.Encoding.UTF8.GetBytes("old-key"), iv);
         Assert.Equal("old-key", encryption.Decrypt(Convert.ToBase64String(legacy)));
+        Assert.Equal("old-key", encryption.Decrypt("iv:" + Convert.ToBase64String([.. iv, .. legacy])));
+        // Another data folder has another key, so the program's own files open nothing stored here.
+        var folder = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("draderel-data-").FullName);
+        Assert.NotEqual("sk-secret", new AesEncryptionService().Decrypt(first));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
         Assert.Equal("Decryption Error", encryption.Decrypt("iv:not base64"));
         Assert.Equal(string.Empty, encryption.Decrypt(encryption.Encrypt("")));
     }
@@ -179,6 +186,11 @@ public class DomainTests
         var formatted = new ResponseFormatterService().Format("## Summary of Findings\n**Key** text\n#NoSpace\n### Other");
 
         Assert.Equal(string.Join(Environment.NewLine, "🧬 Summary of Findings", "Key text", "#NoSpace", "📄 Other"), formatted);
+        // Keywords are found whatever the culture: a Turkish one lowers "I" to a dotless "ı".
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+        Assert.Equal("💡 Key Insights", new ResponseFormatterService().Format("## Key Insights"));
+        System.Globalization.CultureInfo.CurrentCulture = culture;
     }
 
     private static Dictionary<string, object> Arguments(string json) => JsonSerializer.Deserialize<Dictionary<string, object>>(json)!;

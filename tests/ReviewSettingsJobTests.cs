@@ -254,6 +254,17 @@ public class ReviewSettingsJobTests
         Assert.Equal(count, cloud.Requests.Count);
         provider.SetCloudMode(new AiConfiguration { Name = "No key", BaseUrl = cloud.BaseUrl });
         Assert.False(await provider.IsAvailableAsync());
+
+        // An endpoint's error status is a failure with its reply, not a result.
+        provider.SetCloudMode(new AiConfiguration { Name = "Wrong URL", ApiKey = key, BaseUrl = "http://127.0.0.1:8765/v1" });
+        Assert.Contains("404", (await Assert.ThrowsAsync<HttpRequestException>(() => provider.GenerateAsync("Describe soil nitrogen."))).Message);
+        await Assert.ThrowsAsync<HttpRequestException>(() => provider.ChatWithToolsAsync([new ChatMessage { Role = "user", Content = "Hi" }]));
+        // One service set up again after its requests takes the new endpoint.
+        var service = services.GetRequiredService<OpenAiCompatibleService>();
+        service.Configure("sk-one", cloud.BaseUrl + "/");
+        Assert.Equal("Cloud reply", await service.GenerateAsync("Describe soil nitrogen."));
+        service.Configure("sk-one", "http://127.0.0.1:11434/v1/");
+        Assert.Contains("soil nitrogen", await service.GenerateAsync("Describe soil nitrogen."));
     }
 
     [AvaloniaFact]

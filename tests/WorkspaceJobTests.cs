@@ -29,6 +29,19 @@ public class WorkspaceJobTests
         Assert.Equal("AI Service Connected", vm.StatusMessage);
         // The stand-in starts with no model, so only the app's pull puts it on the list.
         Assert.Contains("qwen3:8b", await new HttpClient().GetStringAsync("http://127.0.0.1:11434/api/tags"));
+
+        // With the API down the command's list decides, by whole name.
+        var offline = new OllamaAiService(new HttpClient(new SocketsHttpHandler { ConnectCallback = (_, _) => throw new HttpRequestException("down") }), new FileLoggerService());
+        Assert.True(await offline.IsModelInstalledAsync("qwen3:8b"));
+        Assert.False(await offline.IsModelInstalledAsync("qwen3"));
+        // A pull that prints more progress than a pipe holds still finishes.
+        var bin = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(bin, "ollama"), "#!/bin/sh\nyes 'pulling 42%' | head -c 300000\nyes 'pulling' | head -c 300000 >&2\n");
+        File.SetUnixFileMode(Path.Combine(bin, "ollama"), (UnixFileMode)0b111_101_101);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", $"{bin}:{path}");
+        try { await offline.InstallModelAsync("big").WaitAsync(TimeSpan.FromSeconds(20)); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 
     [AvaloniaFact]

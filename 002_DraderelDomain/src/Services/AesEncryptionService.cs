@@ -7,12 +7,18 @@ using System.Text;
 namespace Draderel.Domain.Services;
 
 /// <summary>
-/// Encrypts with AES using a fresh IV each time, and can still decrypt older values stored without
-/// an IV.
+/// Encrypts with AES under this install's own key and a fresh IV each time, and can still decrypt
+/// older values stored under the built-in key, with or without an IV.
 /// </summary>
 public class AesEncryptionService : IEncryptionService
 {
-    private static readonly byte[] Key = Encoding.UTF8.GetBytes("REPLACE_WITH_32_BYTE_SECRET_KEY!"); // 32 bytes for AES-256
+    private static readonly byte[] Key = Encoding.UTF8.GetBytes("REPLACE_WITH_32_BYTE_SECRET_KEY!"); // 32 bytes for AES-256, reads values stored before the install key
+    private const string KeyPrefixMarker = "key:"; // Marks values encrypted with the install key
+    /// <summary>
+    /// A random key made on first use and kept beside the database in a file only the user may
+    /// read, so the program's files alone open nothing stored.
+    /// </summary>
+    private readonly Lazy<byte[]> _installKey = new(LoadInstallKey);
     /// <summary>
     /// Used only when the stored value lacks the "iv:" marker.
     /// </summary>
@@ -27,7 +33,7 @@ public class AesEncryptionService : IEncryptionService
 
         using (Aes aes = Aes.Create())
         {
-            aes.Key = Key;
+            aes.Key = _installKey.Value;
             // A new random IV per call means the same plaintext encrypts to different output each
             // time.
             aes.GenerateIV();
@@ -51,8 +57,8 @@ public class AesEncryptionService : IEncryptionService
                     sw.Write(plainText);
                 }
             }
-            // The output format is "iv:" followed by base64 of the IV and then the ciphertext.
-            return IvPrefixMarker + Convert.ToBase64String(ms.ToArray());
+            // The output format is "key:iv:" followed by base64 of the IV and then the ciphertext.
+            return KeyPrefixMarker + IvPrefixMarker + Convert.ToBase64String(ms.ToArray());
         }
     }
 
@@ -68,15 +74,29 @@ public class AesEncryptionService : IEncryptionService
         {
             using (Aes aes = Aes.Create())
             {
-                aes.Key = Key;
+                var installKey = cipherText.StartsWith(KeyPrefixMarker, StringComparison.Ordinal);
+                aes.Key = installKey ? _installKey.Value : Key;
                 aes.IV = Iv;
-                return DecryptWithAes(cipherText, aes);
+                return DecryptWithAes(installKey ? cipherText.Substring(KeyPrefixMarker.Length) : cipherText, aes);
             }
         }
         catch
         {
             return "Decryption Error";
         }
+    }
+
+    private static byte[] LoadInstallKey()
+    {
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Draderel");
+        var path = Path.Combine(folder, "encryption.key");
+        if (File.Exists(path)) return File.ReadAllBytes(path);
+        Directory.CreateDirectory(folder);
+        var key = RandomNumberGenerator.GetBytes(32);
+        var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+        if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+        using (var stream = new FileStream(path, options)) stream.Write(key);
+        return key;
     }
 
     private static string DecryptWithAes(string cipherText, Aes aes)

@@ -61,8 +61,7 @@ public class AiServiceProvider : IAiService
     }
 
     /// <summary>
-    /// An HttpClient's base address cannot change after its first request, so every switch takes
-    /// a fresh OpenAI-compatible service with its own client.
+    /// Every switch takes a fresh OpenAI-compatible service with its own client.
     /// </summary>
     public void SetCloudMode(AiConfiguration config)
     {

@@ -73,7 +73,7 @@ public class OllamaAiService : IAiService
                 CreateNoWindow = true
             };
 
-            var process = new Process { StartInfo = processInfo };
+            using var process = new Process { StartInfo = processInfo };
             process.Start();
             // The outputs are redirected but never read, so the exit code alone decides the
             // result.
@@ -111,15 +111,15 @@ public class OllamaAiService : IAiService
                 CreateNoWindow = true
             };
 
-            var process = new Process { StartInfo = processInfo };
+            using var process = new Process { StartInfo = processInfo };
             process.Start();
             
             string output = await process.StandardOutput.ReadToEndAsync();
             await process.WaitForExitAsync();
             
-            // This is a plain substring search over the CLI table, so one name can match another
-            // that contains it.
-            return output.Contains(modelName);
+            // The first column of the CLI table holds the names; they are matched as the API's are.
+            var names = output.Split('\n').Select(line => line.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault());
+            return names.Contains(modelName) || names.Contains(modelName + ":latest");
         }
         catch (Exception ex)
         {
@@ -145,8 +145,11 @@ public class OllamaAiService : IAiService
             processInfo.ArgumentList.Add("pull");
             processInfo.ArgumentList.Add(modelName);
 
-            var process = new Process { StartInfo = processInfo };
+            using var process = new Process { StartInfo = processInfo };
             process.Start();
+            // The progress output is read and dropped, so a long pull never blocks on full pipes.
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             await process.WaitForExitAsync();
             // A failed pull also ends here. The exit code is only logged and nothing is thrown, so
             // callers must check again with IsModelInstalledAsync.

@@ -17,6 +17,9 @@ public class OpenAiCompatibleService : IAiService
     private readonly HttpClient _httpClient;
     private readonly ILoggerService _logger;
     private string _apiKey = "";
+    // Requests are sent to absolute addresses under this one: a used HttpClient's BaseAddress
+    // cannot change, and Configure may run again.
+    private Uri _baseAddress = new("https://api.openai.com/v1/");
     
     public string CurrentModel { get; set; } = "gpt-4o";
     public string PreferredLanguage { get; set; } = "EN";
@@ -34,13 +37,13 @@ public class OpenAiCompatibleService : IAiService
         _apiKey = apiKey;
         if (!string.IsNullOrEmpty(baseUrl))
         {
-            _httpClient.BaseAddress = new Uri(baseUrl);
+            _baseAddress = new Uri(baseUrl);
         }
         else
         {
             // With no base URL, requests go to the public OpenAI endpoint; relative paths like
             // "models" and "chat/completions" resolve against it, so the trailing slash must stay.
-            _httpClient.BaseAddress = new Uri("https://api.openai.com/v1/");
+            _baseAddress = new Uri("https://api.openai.com/v1/");
         }
         
         // The key is set as a default header, so it applies to every later request on this shared
@@ -56,7 +59,7 @@ public class OpenAiCompatibleService : IAiService
         try
         {
             // Any failure, including network errors, yields false rather than throwing.
-            var response = await _httpClient.GetAsync("models");
+            var response = await _httpClient.GetAsync(new Uri(_baseAddress, "models"));
             return response.IsSuccessStatusCode;
         }
         catch
@@ -94,17 +97,16 @@ public class OpenAiCompatibleService : IAiService
         };
 
         var content = new StringContent(JsonSerializer.Serialize(requestBody), Encoding.UTF8, "application/json");
-        var response = await _httpClient.PostAsync("chat/completions", content);
+        var response = await _httpClient.PostAsync(new Uri(_baseAddress, "chat/completions"), content);
 
-        // A non-success status becomes an ordinary assistant message with content "API Error", so
-        // callers cannot tell it from a model reply by type alone.
+        // A non-success status throws with the endpoint's reply, so callers report a failure
+        // instead of taking it for a model reply.
         if (!response.IsSuccessStatusCode) 
-            return new ChatMessage { Role = "assistant", Content = "API Error" };
+            throw new HttpRequestException($"API Error {(int)response.StatusCode}: {await response.Content.ReadAsStringAsync()}", null, response.StatusCode);
 
         var responseString = await response.Content.ReadAsStringAsync();
         using var doc = JsonDocument.Parse(responseString);
-        // Only the first choice is read; a body without "choices" or "message" throws here instead
-        // of returning "API Error".
+        // Only the first choice is read; a body without "choices" or "message" throws here too.
         var messageObj = doc.RootElement.GetProperty("choices")[0].GetProperty("message");
         
         var result = new ChatMessage {
@@ -135,9 +137,10 @@ public class OpenAiCompatibleService : IAiService
         };
 
         var content = new StringContent(JsonSerializer.Serialize(requestBody), Encoding.UTF8, "application/json");
-        var response = await _httpClient.PostAsync("chat/completions", content);
+        var response = await _httpClient.PostAsync(new Uri(_baseAddress, "chat/completions"), content);
         
-        if (!response.IsSuccessStatusCode) return "API Error";
+        if (!response.IsSuccessStatusCode)
+            throw new HttpRequestException($"API Error {(int)response.StatusCode}: {await response.Content.ReadAsStringAsync()}", null, response.StatusCode);
 
         var responseString = await response.Content.ReadAsStringAsync();
         using var doc = JsonDocument.Parse(responseString);

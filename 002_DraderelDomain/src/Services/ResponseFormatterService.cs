@@ -44,7 +44,8 @@ private string GetIconForTitle(string title)
 {
     // Checks run in order and the first match wins, so "Summary of Findings" gets the findings
     // icon.
-    var lower = title.ToLower();
+    // Culture-free, so under a Turkish culture "Insight" still lowers to "insight".
+    var lower = title.ToLowerInvariant();
     if (lower.Contains("finding") || lower.Contains("bulgu") || lower.Contains("discovery")) return "🧬 ";
     if (lower.Contains("summary") || lower.Contains("özet") || lower.Contains("landscape")) return "📊 ";
     if (lower.Contains("trend") || lower.Contains("eğilim") || lower.Contains("future")) return "📈 ";
