@@ -8,7 +8,7 @@ cd "$(dirname "$(readlink -f "${BASH_SOURCE[0]}")")"
 export AVALONIA_TELEMETRY_OPTOUT=1
 LLM_URL="http://127.0.0.1:11434"
 PAPER_SEARCH_URL="http://127.0.0.1:8765"
-APP_PROJECT="001_DraderelDesktop/src/Draderel.Desktop.csproj"
+APP_PROJECT="src/Draderel.Desktop/Draderel.Desktop.csproj"
 
 dotnet build stubs/llm-server/llm-server.csproj
 dotnet build stubs/paper-search/paper-search.csproj
