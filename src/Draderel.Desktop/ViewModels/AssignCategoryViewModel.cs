@@ -36,10 +36,10 @@ public partial class AssignCategoryViewModel : ObservableObject
         var allNodes = categories.Select(c => new DocumentCategoryNode(c)).ToList();
         var rootNodes = allNodes.Where(n => n.Category.ParentId == null).ToList();
         
-        foreach (var rN in rootNodes)
+        foreach (var node in rootNodes)
         {
-            rootNode.Children.Add(rN);
-            AddChildren(rN, allNodes);
+            rootNode.Children.Add(node);
+            AddChildren(node, allNodes);
         }
     }
 

@@ -87,8 +87,7 @@ public partial class LoggerViewModel : ObservableObject
             var buffer = new byte[length];
             fs.ReadExactly(buffer, 0, (int)length);
 
-            var content = Encoding.UTF8.GetString(buffer);
-            SystemLogTail = content;
+            SystemLogTail = Encoding.UTF8.GetString(buffer);
         }
         catch
         {

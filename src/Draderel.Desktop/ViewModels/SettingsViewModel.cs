@@ -75,8 +75,7 @@ public partial class SettingsViewModel : ObservableObject
         // RefreshModelsAsync can fall back to the first installed model.
         if (IsLocalMode && !string.IsNullOrEmpty(activeModel)) SelectedModel = activeModel;
 
-        var lang = await _repository.GetPreferredLanguageAsync();
-        SelectedLanguage = lang;
+        SelectedLanguage = await _repository.GetPreferredLanguageAsync();
 
         // The list is cleared so that repeated initialization does not duplicate themes.
         Themes.Clear();

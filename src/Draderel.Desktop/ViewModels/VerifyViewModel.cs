@@ -226,7 +226,7 @@ public partial class VerifyViewModel : ObservableObject
                     {
                         // Membership is checked against the list read before seeding, not re-read
                         // after each save.
-                        if (!workspacePapers.Any(xw => xw.Id == sPaper.Id))
+                        if (!workspacePapers.Any(p => p.Id == sPaper.Id))
                         {
                             await _repository.SavePaperToWorkspaceAsync(workspace.Id, sPaper);
                         }

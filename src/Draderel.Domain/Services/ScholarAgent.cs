@@ -40,10 +40,9 @@ public class ScholarAgent : IScholarAgent
         {
             currentIteration++;
             
-            ChatMessage responseMessage = null!;
             var availableToolsForAi = _tools.Select(t => t.Definition);
 
-            responseMessage = await _aiService.ChatWithToolsAsync(messages, availableToolsForAi);
+            var responseMessage = await _aiService.ChatWithToolsAsync(messages, availableToolsForAi);
 
             // --- INTROSPECTION LOGGING ---
             if (!string.IsNullOrEmpty(responseMessage.Content))

@@ -116,7 +116,7 @@ namespace Draderel.Domain.Services
                         alterCmd.ExecuteNonQuery();
                         _logger.LogInfo($"Migration: Added column {col} to Draderel_Workspaces table.");
                     }
-                    catch (SqliteException ex1) when (ex1.SqliteErrorCode == 1)
+                    catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_ERROR)
                     {
                         // Column already exists, safely skip.
                     }
@@ -315,7 +315,7 @@ namespace Draderel.Domain.Services
                     // Index 1 (WorkspaceId) is skipped. Title, Authors, Year and the flag columns
                     // are read without a null check, so a row with NULL in any of them throws and
                     // ends the read early.
-                    var p = new Paper
+                    list.Add(new Paper
                     {
                         Id = reader.GetString(0),
                         Title = reader.GetString(2),
@@ -331,8 +331,7 @@ namespace Draderel.Domain.Services
                         IsAnalyzed = reader.GetInt32(12) == 1,
                         IsFavorite = reader.GetInt32(13) == 1,
                         UserNotes = reader.IsDBNull(14) ? null : reader.GetString(14)
-                    };
-                    list.Add(p);
+                    });
                 }
             }
             catch (Exception ex)
@@ -596,15 +595,15 @@ namespace Draderel.Domain.Services
                 }
 
                 // Store the active id in settings
-                var legacyCmd = connection.CreateCommand();
-                legacyCmd.CommandText = @"
+                var settingCmd = connection.CreateCommand();
+                settingCmd.CommandText = @"
                 INSERT INTO Draderel_AppSettings (Key, Value) 
                 VALUES ('ActiveAiConfigId', $val)
                 ON CONFLICT(Key) DO UPDATE SET Value = excluded.Value";
                 // A null id is stored as "", so GetActiveAiConfigurationIdAsync then returns "",
                 // not null.
-                legacyCmd.Parameters.AddWithValue("$val", id ?? "");
-                await legacyCmd.ExecuteNonQueryAsync();
+                settingCmd.Parameters.AddWithValue("$val", id ?? "");
+                await settingCmd.ExecuteNonQueryAsync();
             }
             catch (Exception ex)
             {
